@@ -827,7 +827,7 @@ namespace CasualtiesUnknown.PlayerCustomizer
         {
             // Opening a file forces the set active immediately so the editor's changes show on the
             // character.
-            _sprites.TrySwitchCharacter(setName, forceSwapNow: true);
+            _sprites.TrySwitchCharacter(setName);
             _onActivated?.Invoke(setName);
             _pngEditor.Open(setName, subfolder, file);
             _statusMessage = $"Opened \"{subfolder}/{file}\".";
@@ -1288,7 +1288,7 @@ namespace CasualtiesUnknown.PlayerCustomizer
                 List<string> sets = CustomSpritesRoot.ListCharacterSets();
                 // After deleting the active set the first remaining set becomes active; with no
                 // sets left, nothing is activated and the old name stays current.
-                if (sets.Count > 0 && _sprites.TrySwitchCharacter(sets[0], forceSwapNow: false))
+                if (sets.Count > 0 && _sprites.TrySwitchCharacter(sets[0]))
                 {
                     _onActivated?.Invoke(sets[0]);
                 }
@@ -1323,7 +1323,7 @@ namespace CasualtiesUnknown.PlayerCustomizer
 
         private void ActivateSet(string setName)
         {
-            if (_sprites.TrySwitchCharacter(setName, forceSwapNow: false))
+            if (_sprites.TrySwitchCharacter(setName))
             {
                 _selectedSet = setName;
                 _statusMessage = $"Activated \"{setName}\".";
