@@ -137,10 +137,12 @@ public sealed class Plugin : BaseUnityPlugin
 
         if (_window.Open)
         {
+            // Read before HandleInput, which cancels the modal on this same Escape press.
+            var modalWasOpen = _window.HasModalOpen;
             _window.HandleInput();
             // Escape closes the window only when no modal is open, so Escape dismisses the modal
             // first.
-            if (Input.GetKeyDown(KeyCode.Escape) && !_window.HasModalOpen)
+            if (Input.GetKeyDown(KeyCode.Escape) && !modalWasOpen)
                 _window.Close();
         }
         if (Input.GetKeyDown(KeyCode.F4))

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using PlayerCustomizer.Example;
+using UnityEngine;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -48,6 +49,20 @@ namespace CasualtiesUnknown.PlayerCustomizer.Tests
         }
 
         internal string Run(params string[] commands) => string.Concat(commands.Select(Host.Run));
+
+        /// <summary>Whether the last frame drew a control with this text.</summary>
+        internal bool Shows(string text, string kind = null) =>
+            GUI.LastDrawn.Any(d => d.Text == text && (kind == null || d.Kind == kind));
+
+        internal Rect Where(string text, string kind = "Button") =>
+            GUI.LastDrawn.First(d => d.Text == text && d.Kind == kind).ScreenRect;
+
+        /// <summary>Left-clicks the middle of a control drawn in the last frame, then runs a frame.</summary>
+        internal void Click(string text, string kind = "Button")
+        {
+            Rect r = Where(text, kind);
+            Run($"click {(int)(r.x + r.width / 2)} {(int)(r.y + r.height / 2)}", "frame");
+        }
 
         /// <summary>The centre colour a body renderer or face field shows, e.g. "Tail" or "face.eyesGone".</summary>
         internal string Colour(string part, string body = "body") =>
