@@ -285,7 +285,8 @@ namespace UnityEngine
         public static void DrawTexture(Rect position, Texture image) => DrawTexture(position, image, ScaleMode.StretchToFill, true);
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) => DrawTexture(position, image, scaleMode, true);
 
+        /// <summary>Recorded with the texture's name, or its size when it has none.</summary>
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) =>
-            Record("DrawTexture", image?.name, position);
+            Record("DrawTexture", image == null ? "" : image.name != "" ? image.name : $"{image.width}x{image.height}", position);
     }
 }
