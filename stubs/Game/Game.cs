@@ -71,8 +71,13 @@ public class PlayerCamera : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void HandleAttacks() => handleAttacksCalls++;
 
+    /// <summary>Asks which UI the mouse is over, as the game's mouse-over does.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void HandleMouseOver() => handleMouseOverCalls++;
+    private void HandleMouseOver()
+    {
+        handleMouseOverCalls++;
+        UIUtil.GetEventSystemRaycastResults();
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void HandleDragging() => handleDraggingCalls++;

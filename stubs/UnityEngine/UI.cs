@@ -31,8 +31,6 @@ namespace UnityEngine.Events
         public void AddPersistentListener(UnityAction call) =>
             _persistent.Add((call, UnityEventCallState.RuntimeOnly));
 
-        public int RuntimeListenerCount => _runtime.Count;
-
         public void Invoke()
         {
             foreach (var (call, state) in _persistent.ToList())
