@@ -19,19 +19,15 @@ namespace CasualtiesUnknown.PlayerCustomizer.Tests
         internal const string St2 = "#3264C8FF";
         internal const string GameColour = "#808080FF";
 
-        internal TestGame(Action<TestGame> prepare = null, string mpRole = null, uint clientId = 0)
+        /// <summary>In-process runs stay single-player, so the multiplayer mod is never loaded here.</summary>
+        internal TestGame(Action<TestGame> prepare = null)
         {
-            Dir = Path.Combine(Path.GetTempPath(), "pc-test-" + Guid.NewGuid().ToString("N"));
-            Copy(Path.Combine(RepoRoot, "example", "game"), Dir);
-            MpRole = mpRole;
-            ClientId = clientId;
+            Dir = CopyGame();
             prepare?.Invoke(this);
             Start();
         }
 
         internal string Dir { get; }
-        internal string MpRole { get; }
-        internal uint ClientId { get; }
         internal GameHost Host { get; private set; }
         internal string CustomSprites => Path.Combine(Dir, "BepInEx", "plugins", "CustomSprites");
         internal string ConfigFile => Path.Combine(Dir, "BepInEx", "config", "com.ixralix.playercustomizer.cfg");
@@ -82,8 +78,16 @@ namespace CasualtiesUnknown.PlayerCustomizer.Tests
 
         private void Start()
         {
-            Host = new GameHost(Dir, MpRole, ClientId);
+            Host = new GameHost(Dir);
             Host.Start();
+        }
+
+        /// <summary>A fresh copy of the example's game folder in a temporary folder.</summary>
+        internal static string CopyGame()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "pc-test-" + Guid.NewGuid().ToString("N"));
+            Copy(Path.Combine(RepoRoot, "example", "game"), dir);
+            return dir;
         }
 
         private static void Copy(string from, string to)
