@@ -117,7 +117,6 @@ namespace CasualtiesUnknown.PlayerCustomizer
             _skin.button = Style(black, TextAnchor.MiddleCenter);
             _skin.box = Style(black, TextAnchor.UpperCenter);
             _skin.textField = Style(black, TextAnchor.MiddleLeft);
-            _skin.toggle = Style(null, TextAnchor.MiddleLeft);
 
             _headerStyle = new GUIStyle(_skin.label)
             {
@@ -138,9 +137,7 @@ namespace CasualtiesUnknown.PlayerCustomizer
             {
                 alignment = alignment,
                 fontSize = 16,
-                normal = { background = background, textColor = Color.white },
-                hover = { background = background, textColor = Color.white },
-                active = { background = background, textColor = Color.white }
+                normal = { background = background, textColor = Color.white }
             };
         }
 

@@ -22,11 +22,7 @@ namespace UnityEngine
         public static Event current { get; internal set; }
 
         /// <summary>In the coordinates of the innermost group or scroll view.</summary>
-        public Vector2 mousePosition
-        {
-            get => screenMouse - GUI.Offset;
-            set => screenMouse = value + GUI.Offset;
-        }
+        public Vector2 mousePosition => screenMouse - GUI.Offset;
 
         public void Use() => type = EventType.Used;
 
@@ -61,12 +57,7 @@ namespace UnityEngine
     public class GUIStyle
     {
         public GUIStyleState normal = new GUIStyleState();
-        public GUIStyleState hover = new GUIStyleState();
-        public GUIStyleState active = new GUIStyleState();
-        public GUIStyleState focused = new GUIStyleState();
         public RectOffset padding = new RectOffset();
-        public RectOffset margin = new RectOffset();
-        public RectOffset border = new RectOffset();
         public int fontSize;
         public FontStyle fontStyle;
         public TextAnchor alignment;
@@ -77,22 +68,14 @@ namespace UnityEngine
 
         public GUIStyle(GUIStyle other)
         {
-            normal = Copy(other.normal);
-            hover = Copy(other.hover);
-            active = Copy(other.active);
-            focused = Copy(other.focused);
+            normal = new GUIStyleState { background = other.normal.background, textColor = other.normal.textColor };
             padding = new RectOffset(other.padding.left, other.padding.right, other.padding.top, other.padding.bottom);
-            margin = new RectOffset(other.margin.left, other.margin.right, other.margin.top, other.margin.bottom);
-            border = new RectOffset(other.border.left, other.border.right, other.border.top, other.border.bottom);
             fontSize = other.fontSize;
             fontStyle = other.fontStyle;
             alignment = other.alignment;
             clipping = other.clipping;
             wordWrap = other.wordWrap;
         }
-
-        private static GUIStyleState Copy(GUIStyleState s) =>
-            new GUIStyleState { background = s.background, textColor = s.textColor };
 
         /// <summary>An estimate from the text length and font size, plus the padding.</summary>
         public Vector2 CalcSize(GUIContent content)
@@ -109,7 +92,6 @@ namespace UnityEngine
         public GUIStyle button = new GUIStyle { alignment = TextAnchor.MiddleCenter, normal = { textColor = Color.white } };
         public GUIStyle box = new GUIStyle { alignment = TextAnchor.UpperCenter, normal = { textColor = Color.white } };
         public GUIStyle textField = new GUIStyle { normal = { textColor = Color.white } };
-        public GUIStyle toggle = new GUIStyle { normal = { textColor = Color.white } };
     }
 
     public struct DrawnControl

@@ -41,28 +41,19 @@ namespace UnityEngine
     public static class Time
     {
         public static float timeScale { get; set; } = 1f;
-        public static float time { get; private set; }
-        public static float deltaTime { get; private set; }
         public static float unscaledTime { get; private set; }
-        public static float unscaledDeltaTime { get; private set; }
         public static float realtimeSinceStartup { get; private set; }
-        public static int frameCount { get; private set; }
 
         internal static void Advance(float step)
         {
-            unscaledDeltaTime = step;
-            deltaTime = step * timeScale;
             unscaledTime += step;
             realtimeSinceStartup += step;
-            time += deltaTime;
-            frameCount++;
         }
 
         internal static void Reset()
         {
             timeScale = 1f;
-            time = deltaTime = unscaledTime = unscaledDeltaTime = realtimeSinceStartup = 0f;
-            frameCount = 0;
+            unscaledTime = realtimeSinceStartup = 0f;
         }
     }
 

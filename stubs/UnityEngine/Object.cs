@@ -10,11 +10,6 @@ namespace UnityEngine
     {
         None = 0,
         HideInHierarchy = 1,
-        HideInInspector = 2,
-        DontSaveInEditor = 4,
-        NotEditable = 8,
-        DontSaveInBuild = 16,
-        DontUnloadUnusedAsset = 32,
         DontSave = 52,
         HideAndDontSave = 61
     }
@@ -50,7 +45,6 @@ namespace UnityEngine
         public static implicit operator bool(Object o) => !(o is null) && !o.destroyed;
         public override bool Equals(object other) => other is Object o ? this == o : other is null && destroyed;
         public override int GetHashCode() => base.GetHashCode();
-        public override string ToString() => name;
 
         /// <summary>Takes effect at the end of the current frame, as in the engine.</summary>
         public static void Destroy(Object obj)
@@ -106,8 +100,6 @@ namespace UnityEngine
         internal readonly List<Component> components = new List<Component>();
         private bool _activeSelf = true;
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
@@ -121,7 +113,6 @@ namespace UnityEngine
         }
 
         public Transform transform { get; private set; }
-        public GameObject gameObject => this;
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy =>
             !destroyed && _activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
@@ -245,7 +236,6 @@ namespace UnityEngine
         internal readonly List<Transform> children = new List<Transform>();
         private Transform _parent;
 
-        public Vector3 localPosition = Vector3.zero;
         public Vector3 localScale = Vector3.one;
         public Quaternion localRotation = Quaternion.identity;
 
@@ -256,8 +246,6 @@ namespace UnityEngine
         }
 
         public Transform root => _parent == null ? this : _parent.root;
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
 
         public void SetParent(Transform newParent, bool worldPositionStays = true)
         {
@@ -291,7 +279,6 @@ namespace UnityEngine
 
         internal virtual void CopyValuesTo(Transform target)
         {
-            target.localPosition = localPosition;
             target.localScale = localScale;
             target.localRotation = localRotation;
         }

@@ -20,7 +20,6 @@ namespace UnityEngine.Events
         private readonly List<UnityAction> _runtime = new List<UnityAction>();
 
         public void AddListener(UnityAction call) => _runtime.Add(call);
-        public void RemoveListener(UnityAction call) => _runtime.Remove(call);
         public void RemoveAllListeners() => _runtime.Clear();
         public int GetPersistentEventCount() => _persistent.Count;
 
