@@ -3,6 +3,7 @@
 // player's keys and mouse, driven by one command at a time.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -77,7 +78,7 @@ namespace PlayerCustomizer.Example
                     Frames(a.Length > 1 ? int.Parse(a[1]) : 1);
                     return "";
                 case "wait":
-                    Frames((int)Math.Ceiling(float.Parse(a[1]) / FrameStep - 0.001f));
+                    Frames((int)Math.Ceiling(Number(a[1]) / FrameStep - 0.001f));
                     return "";
                 case "key":
                     var key = Enum.Parse<KeyCode>(a[1], true);
@@ -103,8 +104,8 @@ namespace PlayerCustomizer.Example
                     Mouse(_heldButton >= 0 ? EventType.MouseDrag : EventType.MouseMove, a);
                     return "";
                 case "scroll":
-                    var point = new Vector2(float.Parse(a[1]), float.Parse(a[2]));
-                    UnityEngine.Event.Queue(EventType.ScrollWheel, point, delta: new Vector2(0f, float.Parse(a[3])));
+                    var point = new Vector2(Number(a[1]), Number(a[2]));
+                    UnityEngine.Event.Queue(EventType.ScrollWheel, point, delta: new Vector2(0f, Number(a[3])));
                     return "";
                 case "screen":
                     return string.Concat(GUI.LastDrawn.Select(d =>
@@ -127,6 +128,8 @@ namespace PlayerCustomizer.Example
                     return $"unknown command: {a[0]}\n";
             }
         }
+
+        private static float Number(string text) => float.Parse(text, CultureInfo.InvariantCulture);
 
         public void Frames(int count)
         {
@@ -251,7 +254,7 @@ namespace PlayerCustomizer.Example
 
         private void Mouse(EventType type, string[] a)
         {
-            var point = new Vector2(float.Parse(a[1]), float.Parse(a[2]));
+            var point = new Vector2(Number(a[1]), Number(a[2]));
             int button = a.Length > 3 ? int.Parse(a[3]) : type == EventType.MouseDrag ? _heldButton : 0;
             UnityEngine.Event.Queue(type, point, button, point - _mouse);
             _mouse = point;

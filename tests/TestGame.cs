@@ -61,8 +61,8 @@ namespace CasualtiesUnknown.PlayerCustomizer.Tests
         }
 
         /// <summary>The centre colour a body renderer or face field shows, e.g. "Tail" or "face.eyesGone".</summary>
-        internal string Colour(string part, string body = "body") =>
-            Run(body).Split('\n').First(l => l.StartsWith(part + ": ")).Split(' ').Last();
+        internal string Colour(string part) =>
+            Run("body").Split('\n').First(l => l.StartsWith(part + ": ")).Split(' ').Last();
 
         internal void Restart()
         {
