@@ -104,7 +104,9 @@ namespace UnityEngine
         {
             this.name = name;
             bool rect = components.Contains(typeof(RectTransform));
-            AttachTransform(rect ? new RectTransform() : new Transform());
+            transform = rect ? new RectTransform() : new Transform();
+            transform.gameObject = this;
+            this.components.Add(transform);
             foreach (Type t in components)
             {
                 if (!typeof(Transform).IsAssignableFrom(t))
@@ -116,15 +118,6 @@ namespace UnityEngine
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy =>
             !destroyed && _activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-
-        internal void AttachTransform(Transform t)
-        {
-            t.gameObject = this;
-            if (transform != null)
-                components.Remove(transform);
-            components.Insert(0, t);
-            transform = t;
-        }
 
         public void SetActive(bool value)
         {
@@ -139,14 +132,6 @@ namespace UnityEngine
 
         public Component AddComponent(Type type)
         {
-            if (type == typeof(RectTransform))
-            {
-                var rt = new RectTransform();
-                transform.CopyTo(rt);
-                AttachTransform(rt);
-                return rt;
-            }
-
             var c = (Component)Activator.CreateInstance(type, true);
             c.gameObject = this;
             components.Add(c);
@@ -264,17 +249,6 @@ namespace UnityEngine
                 return;
             _parent.children.Remove(this);
             _parent.children.Insert(Math.Max(0, Math.Min(index, _parent.children.Count)), this);
-        }
-
-        internal void CopyTo(Transform target)
-        {
-            CopyValuesTo(target);
-            target._parent = _parent;
-            if (_parent != null)
-                _parent.children[_parent.children.IndexOf(this)] = target;
-            target.children.AddRange(children);
-            foreach (Transform child in children)
-                child._parent = target;
         }
 
         internal virtual void CopyValuesTo(Transform target)
