@@ -390,10 +390,11 @@ namespace CasualtiesUnknown.PlayerCustomizer
 
             string spriteName = Path.GetFileNameWithoutExtension(fileName);
             Sprite existing;
-            // With no sprite yet, a lost texture, or a changed size, a fresh sprite is built. A
-            // same-size edit below copies pixels into the existing texture, so renderers already
-            // using it update without a reassign.
-            if (!_loadedSprites.TryGetValue(spriteName, out existing) || existing?.texture == null)
+            // With no sprite yet, a lost texture, a sprite still shared with the set cache, or a
+            // changed size, a fresh sprite is built. A same-size edit below copies pixels into the
+            // existing texture, so renderers already using it update without a reassign.
+            if (!_loadedSprites.TryGetValue(spriteName, out existing) || existing?.texture == null
+                || IsCached(existing))
             {
                 RegisterSpriteFromTexture(spriteName, source);
                 ApplyCurrentSkin();
@@ -459,13 +460,15 @@ namespace CasualtiesUnknown.PlayerCustomizer
         }
 
         /// <summary>
-        /// Destroys the previous sprite, and its texture unless that texture is the source. The new
-        /// sprite uses a private copy, so later changes to source show only when pushed again.
+        /// Destroys the previous sprite unless the set cache still holds it, and its texture unless
+        /// that texture is the source. The new sprite uses a private copy, so later changes to
+        /// source show only when pushed again.
         /// </summary>
         private void RegisterSpriteFromTexture(string spriteName, Texture2D source)
         {
             Sprite oldSprite;
-            if (_loadedSprites.TryGetValue(spriteName, out oldSprite) && oldSprite != null)
+            if (_loadedSprites.TryGetValue(spriteName, out oldSprite) && oldSprite != null
+                && !IsCached(oldSprite))
             {
                 if (oldSprite.texture != null && oldSprite.texture != source)
                     UnityEngine.Object.Destroy(oldSprite.texture);
@@ -485,6 +488,12 @@ namespace CasualtiesUnknown.PlayerCustomizer
                 8f);
             sprite.name = spriteName;
             _loadedSprites[spriteName] = sprite;
+        }
+
+        private bool IsCached(Sprite sprite)
+        {
+            Dictionary<string, Sprite> cached;
+            return _setCache.TryGetValue(_currentCharacter, out cached) && cached.ContainsValue(sprite);
         }
 
         private void OnSceneLoaded(Scene scene, LoadSceneMode mode)

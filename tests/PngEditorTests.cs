@@ -136,6 +136,22 @@ namespace CasualtiesUnknown.PlayerCustomizer.Tests
         }
 
         [Fact]
+        public void PreviewOfAFileResizedOutsideLeavesTheSetWholeAcrossSwitches()
+        {
+            using var game = new TestGame();
+            File.Copy(Path.Combine(game.CustomSprites, "st1", "Body", "experimentUpTorso.png"),
+                Path.Combine(game.CustomSprites, "st1", "Head", "experimentHead.png"), true);
+            game.Run("key F4", "frame");
+            game.Click("experimentHead.png");
+            Rect image = game.Where("8x12", "DrawTexture");
+            game.Run($"click {(int)image.center.x} {(int)image.center.y}", "frame", "key Escape", "frame");
+            game.Click("Don't Save");
+            game.Run("key Escape", "frame", "frame", "key Keypad2", "frame", "key Keypad1", "frame");
+
+            Assert.Equal(TestGame.St1, Centre(game));
+        }
+
+        [Fact]
         public void ToolsPaintTheirShapes()
         {
             using var game = OpenEditor();
