@@ -610,7 +610,8 @@ namespace CasualtiesUnknown.PlayerCustomizer
                 return;
             }
 
-            GUI.Label(row, label, _fileLineStyle);
+            if (!interactive)
+                GUI.Label(row, label, _fileLineStyle);
         }
 
         private void DrawFolderList(Rect inner, List<string> sets, bool interactive)
@@ -815,7 +816,7 @@ namespace CasualtiesUnknown.PlayerCustomizer
             {
                 OpenPngEditor(setName, subfolder, file);
             }
-            else
+            else if (!interactive)
             {
                 GUI.Label(row, label, _filePngStyle);
             }
