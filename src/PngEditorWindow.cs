@@ -184,6 +184,7 @@ namespace CasualtiesUnknown.PlayerCustomizer
             _draggingWindow = false;
             _draggingSplit = false;
             _panning = false;
+            _showExitDialog = false;
             _setName = null;
             _subfolder = null;
             _fileName = null;
