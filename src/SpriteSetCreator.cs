@@ -138,8 +138,9 @@ namespace CasualtiesUnknown.PlayerCustomizer
                 Color32[] clear = new Color32[w * h];
                 empty.SetPixels32(clear);
                 empty.Apply();
-                File.WriteAllBytes(destPng, empty.EncodeToPNG());
+                byte[] png = empty.EncodeToPNG();
                 UnityEngine.Object.Destroy(empty);
+                File.WriteAllBytes(destPng, png);
             }
             finally
             {
