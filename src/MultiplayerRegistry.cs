@@ -27,7 +27,10 @@ internal static class MultiplayerRegistry
         {
             existing.Body = body;
             if (body != null && existing.Sprites.Count > 0)
+            {
+                existing.Tracker?.StopTracking();
                 existing.Tracker = BodySpriteTracker.Attach(body, existing.Sprites);
+            }
             return existing;
         }
 
