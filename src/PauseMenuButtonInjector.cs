@@ -112,12 +112,11 @@ internal static class PauseMenuButtonInjector
         clone.SetActive(true);
 
         var rt = clone.GetComponent<RectTransform>();
-        var tt = template;
-        rt.anchorMin = tt.anchorMin;
-        rt.anchorMax = tt.anchorMax;
-        rt.pivot = tt.pivot;
-        rt.sizeDelta = tt.sizeDelta;
-        rt.localRotation = tt.localRotation;
+        rt.anchorMin = template.anchorMin;
+        rt.anchorMax = template.anchorMax;
+        rt.pivot = template.pivot;
+        rt.sizeDelta = template.sizeDelta;
+        rt.localRotation = template.localRotation;
         // Scale starts at zero and is never set back here, so the button stays invisible until the
         // game's own code changes its scale.
         rt.localScale = Vector3.zero;

@@ -162,7 +162,7 @@ namespace CasualtiesUnknown.PlayerCustomizer
             if (setName != null && setName.Length == 3 && setName.StartsWith("st")
                 && int.TryParse(setName.Substring(2), out n) && n >= 1 && n <= 9)
             {
-                key = (KeyCode)((int)KeyCode.Keypad1 + (n - 1));
+                key = KeyCode.Keypad1 + (n - 1);
                 return true;
             }
             return false;
