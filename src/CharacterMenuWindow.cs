@@ -586,7 +586,7 @@ namespace CasualtiesUnknown.PlayerCustomizer
                 GUI.Box(closeBtn, GUIContent.none);
             }
 
-            BlackWhiteSkin.DrawBorder(new Rect(closeBtn.x, closeBtn.y, closeBtn.width, closeBtn.height), 4f);
+            BlackWhiteSkin.DrawBorder(closeBtn, 4f);
             BlackWhiteSkin.DrawCloseX(
                 new Rect(closeBtn.x + 13f, closeBtn.y + 13f, closeBtn.width - 26f, closeBtn.height - 26f),
                 6f);
@@ -841,11 +841,11 @@ namespace CasualtiesUnknown.PlayerCustomizer
         /// </summary>
         private static float ComputeFilesContentHeight(string setName)
         {
-            int h = CustomSpritesRoot.ListSubfolderFiles(setName, "Head").Count;
-            int b = CustomSpritesRoot.ListSubfolderFiles(setName, "Body").Count;
-            int hs = Mathf.Min(h, 60) + (h > 60 ? 1 : 0);
-            int bs = Mathf.Min(b, 60) + (b > 60 ? 1 : 0);
-            return 30f + (hs * FileLineHeight) + 10f + 30f + (bs * FileLineHeight) + 10f;
+            int headFiles = CustomSpritesRoot.ListSubfolderFiles(setName, "Head").Count;
+            int bodyFiles = CustomSpritesRoot.ListSubfolderFiles(setName, "Body").Count;
+            int headLines = Mathf.Min(headFiles, 60) + (headFiles > 60 ? 1 : 0);
+            int bodyLines = Mathf.Min(bodyFiles, 60) + (bodyFiles > 60 ? 1 : 0);
+            return 30f + (headLines * FileLineHeight) + 10f + 30f + (bodyLines * FileLineHeight) + 10f;
         }
 
         private void DrawModelWindow(bool interactive)
@@ -987,7 +987,7 @@ namespace CasualtiesUnknown.PlayerCustomizer
             }
 
             Rect varsArea = new Rect(area.x + 6f, area.y + 30f, area.width - 12f, area.height - 36f);
-            float cell = TitleBarHeight;
+            float cell = 64f;
             float gap = 6f;
             // Columns fit as many 64+6 cells as the width allows, at least one; e.g. 276 wide
             // gives floor(270 / 70) = 3.
@@ -1162,7 +1162,7 @@ namespace CasualtiesUnknown.PlayerCustomizer
             GUI.Box(dlg, GUIContent.none);
             GUI.Label(new Rect(dlg.x + 20f, dlg.y + 16f, dlg.width - 40f, 32f), "New sprite set", BlackWhiteSkin.HeaderStyle);
 
-            GUI.Label(new Rect(dlg.x + 20f, dlg.y + TitleBarHeight, dlg.width - 40f, 24f), "Folder name:");
+            GUI.Label(new Rect(dlg.x + 20f, dlg.y + 64f, dlg.width - 40f, 24f), "Folder name:");
             Rect textRect = new Rect(dlg.x + 20f, dlg.y + 88f, dlg.width - 40f, 36f);
             BlackWhiteSkin.DrawBorder(textRect, 1f);
             _newSetName = GUI.TextField(textRect, _newSetName ?? "", BlackWhiteSkin.TextFieldStyle);
