@@ -452,7 +452,7 @@ namespace CasualtiesUnknown.PlayerCustomizer
                 ContentPad,
                 TitleBarHeight + 12f,
                 w - ContentPad * 2f,
-                h - TitleBarHeight - SplitGrabWidth);
+                h - TitleBarHeight - 28f);
         }
 
         private Rect GetContentScreenRect()
@@ -464,8 +464,8 @@ namespace CasualtiesUnknown.PlayerCustomizer
         private Rect GetSplitGrabScreenRect()
         {
             Rect content = GetContentScreenRect();
-            // The grab area is centered on the divider: 14 is half of SplitGrabWidth (28).
-            return new Rect(content.x + content.width * _splitRatio - 14f, content.y, SplitGrabWidth, content.height);
+            // The grab area is centered on the divider.
+            return new Rect(content.x + content.width * _splitRatio - SplitGrabWidth * 0.5f, content.y, SplitGrabWidth, content.height);
         }
 
         private Rect GetRightPanelInnerScreenRect()
@@ -494,9 +494,9 @@ namespace CasualtiesUnknown.PlayerCustomizer
             Rect panel = layout.colorPanel;
             // The wheel shrinks to fit a narrow or short color panel but never exceeds 120 px, the
             // texture's own size, in the docked layout.
-            float size = Mathf.Min(ColorWheelSize, panel.width - 24f - SplitGrabWidth, panel.height * 0.36f);
+            float size = Mathf.Min(ColorWheelSize, panel.width - 52f, panel.height * 0.36f);
             float x = panel.x + (panel.width - size) * 0.5f;
-            float y = panel.y + CloseBtnSize;
+            float y = panel.y + 48f;
             return new Rect(x, y, size, size);
         }
 
@@ -920,8 +920,8 @@ namespace CasualtiesUnknown.PlayerCustomizer
                 GUI.Box(fsBtn, "Full", _smallButtonStyle);
 
             EnsureColorWheel();
-            Rect wheelScreen = GetColorWheelLocalRect();
-            Rect wheelRect = new Rect(wheelScreen.x - panel.x, wheelScreen.y - panel.y, wheelScreen.width, wheelScreen.height);
+            Rect wheelLocal = GetColorWheelLocalRect();
+            Rect wheelRect = new Rect(wheelLocal.x - panel.x, wheelLocal.y - panel.y, wheelLocal.width, wheelLocal.height);
             BlackWhiteSkin.DrawBorder(wheelRect, 1f);
             GUI.DrawTexture(wheelRect, _colorWheel, ScaleMode.StretchToFill);
             DrawWheelMarker(wheelRect);
@@ -1374,18 +1374,17 @@ namespace CasualtiesUnknown.PlayerCustomizer
             float bottom = (maxY - minY + 1) * py + top;
 
             Rect screenRect = new Rect(left, top, right - left, bottom - top);
-             if (_tool == EditorTool.RectFill)
-             {
-                 Color brush = GetEffectiveBrushColor();
-                 Color fillPreview = new Color(brush.r, brush.g, brush.b, 0.25f);
-                 DrawSolidRect(screenRect, fillPreview);
-             }
-             Color brush2 = GetEffectiveBrushColor();
-             Color border = new Color(brush2.r, brush2.g, brush2.b, 0.9f);
-             DrawSolidRect(new Rect(left, top, right - left, py), border);
-             DrawSolidRect(new Rect(left, bottom - py, right - left, py), border);
-             DrawSolidRect(new Rect(left, top, px, bottom - top), border);
-             DrawSolidRect(new Rect(right - px, top, px, bottom - top), border);
+            Color brush = GetEffectiveBrushColor();
+            if (_tool == EditorTool.RectFill)
+            {
+                Color fillPreview = new Color(brush.r, brush.g, brush.b, 0.25f);
+                DrawSolidRect(screenRect, fillPreview);
+            }
+            Color border = new Color(brush.r, brush.g, brush.b, 0.9f);
+            DrawSolidRect(new Rect(left, top, right - left, py), border);
+            DrawSolidRect(new Rect(left, bottom - py, right - left, py), border);
+            DrawSolidRect(new Rect(left, top, px, bottom - top), border);
+            DrawSolidRect(new Rect(right - px, top, px, bottom - top), border);
         }
 
         private void DrawLinePreview(Rect imgRect)
