@@ -78,7 +78,7 @@ namespace CasualtiesUnknown.PlayerCustomizer
 
         private static string ResolveTemplateRoot()
         {
-            string st2 = Path.Combine(CustomSpritesRoot.Path, "st2");
+            string st2 = Path.Combine(CustomSpritesRoot.Path, CustomSpritesRoot.TemplateSetName);
             if (CustomSpritesRoot.IsValidSetFolder(st2))
                 return st2;
             string st1 = Path.Combine(CustomSpritesRoot.Path, "st1");
